@@ -239,6 +239,7 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
         protected override void DatasourceFinalize()
         {
             this._data = null;
+            this.FinalizeEWS();
         }
 
         #region Implementation
