@@ -175,9 +175,9 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
                 int pageSize = Portion >= 1000 ? 1000 : Portion;
 
 
-                // The page size is clamped to the folder count, so an empty folder asks for a page
-                // of size zero.
-                var view = new ItemView(_contactsFolder.TotalCount < pageSize ? _contactsFolder.TotalCount : pageSize);
+                // The page size is clamped to the folder count; an empty folder keeps the full page
+                // size, as a page of size zero is refused.
+                var view = new ItemView(_contactsFolder.TotalCount > 0 && _contactsFolder.TotalCount < pageSize ? _contactsFolder.TotalCount : pageSize);
                 view.Offset = _offset;
                 PropertySet psPropSet = new PropertySet(BasePropertySet.FirstClassProperties);
                 // The extended property is read by numeric tag as raw bytes; it becomes the hex
@@ -313,7 +313,7 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
             var contactProps = typeof(Microsoft.Exchange.WebServices.Data.CompleteName).GetProperties();
 
             var enumProps = Enum.GetValues(typeof(PhoneNumberKey));
-            var view = new ItemView(_contactsFolder.TotalCount < 1000 ? _contactsFolder.TotalCount : 1000);
+            var view = new ItemView(_contactsFolder.TotalCount > 0 && _contactsFolder.TotalCount < 1000 ? _contactsFolder.TotalCount : 1000);
             view.Offset = Offset;
             PropertySet psPropSet = new PropertySet(BasePropertySet.FirstClassProperties);
             ExtendedPropertyDefinition MapiPropEntryId = new ExtendedPropertyDefinition(4095, MapiPropertyType.Binary);

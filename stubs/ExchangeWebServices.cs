@@ -278,12 +278,28 @@ namespace Microsoft.Exchange.WebServices.Data
     #region Views and Results
     public class ItemView
     {
+        private int _pageSize;
+
         public ItemView(int PageSize)
         {
             this.PageSize = PageSize;
         }
 
-        public int PageSize { get; set; }
+        /// <summary>
+        /// Like the library, a page size below one is refused.
+        /// </summary>
+        public int PageSize
+        {
+            get { return this._pageSize; }
+            set
+            {
+                if (value <= 0)
+                {
+                    throw new ArgumentException("The page size must be greater than 0.");
+                }
+                this._pageSize = value;
+            }
+        }
         public int Offset { get; set; }
         public PropertySet PropertySet { get; set; }
     }

@@ -55,6 +55,13 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015.Tests
             });
             Assert.Equal(3, records.Select(r => r.EntryId).Distinct().Count());
             Assert.Equal(3, records.Select(r => r.OwaUrl).Distinct().Count());
+
+            // An empty Contacts folder reads as no records.
+            useStore(store => store["Mailboxes"][0]["Contacts"]["Items"] = new JArray());
+            datasource = new ExchangeWebservicesDatasource();
+            datasource.Initialize(sampleText("settings-url.json"), true);
+            Assert.Equal(0, datasource.GetTotalRecords());
+            Assert.Empty(readAll(datasource, 2));
         }
 
         [Fact]
