@@ -433,8 +433,7 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
 
             foreach (char c in asciiString)
             {
-                int tmp = c;
-                hex += String.Format("{0:x2}", (uint)System.Convert.ToUInt32(tmp.ToString()));
+                hex += String.Format("{0:x2}", System.Convert.ToUInt32(c));
             }
             return hex;
         }

@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Expression = System.Linq.Expressions.Expression;
 using Microsoft.Exchange.WebServices.Autodiscover;
 
 namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
@@ -310,9 +309,6 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
 
         private FindItemsResults<Item> readContactItems(int Offset)
         {
-            var contactProps = typeof(Microsoft.Exchange.WebServices.Data.CompleteName).GetProperties();
-
-            var enumProps = Enum.GetValues(typeof(PhoneNumberKey));
             var view = new ItemView(_contactsFolder.TotalCount > 0 && _contactsFolder.TotalCount < 1000 ? _contactsFolder.TotalCount : 1000);
             view.Offset = Offset;
             PropertySet psPropSet = new PropertySet(BasePropertySet.FirstClassProperties);
@@ -457,12 +453,9 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
         private static string StringToHex(string asciiString)
         {
             string hexValues = "";
-            string hexOutput;
-            foreach (char _eachChar in asciiString)
+            foreach (char eachChar in asciiString)
             {
-                int value = Convert.ToInt32(_eachChar);
-                hexOutput = String.Format("{0:x2}", Convert.ToUInt32(value.ToString()));
-                hexValues += hexOutput;
+                hexValues += String.Format("{0:x2}", Convert.ToUInt32(eachChar));
             }
             return hexValues;
         }
