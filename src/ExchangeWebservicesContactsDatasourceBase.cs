@@ -233,8 +233,8 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
 
             // This makes one extra server round trip per contact to load the read-form query
             // string.
-            Contact contact_authe = Contact.Bind(_service, contact.Id);
-            contact_authe.Load(new PropertySet(ItemSchema.WebClientReadFormQueryString));
+            Contact boundContact = Contact.Bind(_service, contact.Id);
+            boundContact.Load(new PropertySet(ItemSchema.WebClientReadFormQueryString));
 
             // For major version 15 below these build numbers, the link is assembled from the
             // service host and the url-encoded item id. Otherwise the server-provided query string
@@ -248,7 +248,7 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
             }
             else
             {
-                owaReadAccessUrl = contact_authe.WebClientReadFormQueryString;
+                owaReadAccessUrl = boundContact.WebClientReadFormQueryString;
             }
             this.fireLog(DatasourceLogLevel.TRACE, "owaReadAccessUrl=" + owaReadAccessUrl);
             return owaReadAccessUrl;
@@ -306,13 +306,13 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
         /// <returns></returns>
         private List<Folder> getSubFolders(Folder Folder, int pageSize)
         {
-            bool morefolders = false;
+            bool noMoreFolders = false;
             List<Folder> ResultFolders = new List<Folder>();
             var folderview = new FolderView(pageSize);
             // The walk is depth first: each folder is added before its own subfolders, and paging
             // runs in steps of pageSize until NextPageOffset is null.
             var childFolders = _service.FindFolders(Folder.Id, folderview);
-            while (!morefolders)
+            while (!noMoreFolders)
             {
 
                 foreach (Folder folder in childFolders.Folders)
@@ -329,7 +329,7 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
                     childFolders = _service.FindFolders(Folder.Id, folderview);
                 }
                 else
-                    morefolders = true;
+                    noMoreFolders = true;
 
             }
 
@@ -365,15 +365,15 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
                     string userdn = (string)userSettingsResponse.Settings[UserSettingName.UserDN];
                     string rpcserver = (string)userSettingsResponse.Settings[UserSettingName.InternalRpcClientServer];
 
-                    string Prefix = "00000000";
-                    string MapiProviderGuid = "38A1BB1005E5101AA1BB08002B2A56C2";
-                    string wabVersion = "0000"; //wabVersioin 0.0
-                    string wabType = "454D534D44422E444C4C00000000";
-                    string pad2 = "00000000";
-                    string providerUID = "1B55FA20AA6611CD9BC800AA002FC45A";//ProviderUid
-                    string EntryIdType = "0C000000"; //Regular MAPI EntryID
+                    string flags = "00000000";
+                    string providerUID = "38A1BB1005E5101AA1BB08002B2A56C2";
+                    string versionAndFlag = "0000"; //version 0, flag 0
+                    string dllFileName = "454D534D44422E444C4C00000000";
+                    string wrappedFlags = "00000000";
+                    string wrappedProviderUID = "1B55FA20AA6611CD9BC800AA002FC45A";
+                    string wrappedType = "0C000000"; //mailbox store
                     // Use this code to support autodiscover for mailbox users
-                    storeid = Prefix + MapiProviderGuid + wabVersion + wabType + pad2 + providerUID + EntryIdType +
+                    storeid = flags + providerUID + versionAndFlag + dllFileName + wrappedFlags + wrappedProviderUID + wrappedType +
                                stringToHex(rpcserver) + @"00" + stringToHex(userdn) + @"00";
 
                 }

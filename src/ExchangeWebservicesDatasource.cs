@@ -346,8 +346,8 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
             string itemId = contact.Id.UniqueId;
             string owaURL = string.Empty;
 
-            var bindedContact = Contact.Bind(_service, contact.Id);
-            bindedContact.Load(new PropertySet(ItemSchema.WebClientReadFormQueryString));
+            var boundContact = Contact.Bind(_service, contact.Id);
+            boundContact.Load(new PropertySet(ItemSchema.WebClientReadFormQueryString));
 
             // For server major version 15 builds matching this test the link is built from the
             // URL-encoded item id; otherwise the server-supplied query string is used.
@@ -357,7 +357,7 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
             }
             else
             {
-                versionURLString = bindedContact.WebClientReadFormQueryString;
+                versionURLString = boundContact.WebClientReadFormQueryString;
             }
 
             var uri = _service.Url;
@@ -419,16 +419,16 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
                     string userDN = (string)response.Settings[UserSettingName.UserDN];
                     string rpcClientServer = (string)response.Settings[UserSettingName.InternalRpcClientServer];
 
-                    string wrapFlags = "00000000";
+                    string flags = "00000000";
                     string providerUID = "38A1BB1005E5101AA1BB08002B2A56C2";
-                    string versionPadding = "0000";
-                    string abProviderID = "454D534D44422E444C4C00000000"; //"454D53" + "4d44422e444c4c" + "00000000";
-                    string flag1 = "00000000";//00000000
-                    string oneOffProviderUID = "1B55FA20AA6611CD9BC800AA002FC45A";
-                    string oneOffFlags = "0C000000";
+                    string versionAndFlag = "0000";
+                    string dllFileName = "454D534D44422E444C4C00000000"; //"454D53" + "4d44422e444c4c" + "00000000";
+                    string wrappedFlags = "00000000";
+                    string wrappedProviderUID = "1B55FA20AA6611CD9BC800AA002FC45A";
+                    string wrappedType = "0C000000";
 
                     // Each text part is hex encoded and followed by a 00 byte as terminator.
-                    hexStoreObjectEntryId = wrapFlags + providerUID + versionPadding + abProviderID + flag1 + oneOffProviderUID + oneOffFlags +
+                    hexStoreObjectEntryId = flags + providerUID + versionAndFlag + dllFileName + wrappedFlags + wrappedProviderUID + wrappedType +
                                             StringToHex(rpcClientServer) + "00" + StringToHex(userDN) + "00";
                 }
             }
