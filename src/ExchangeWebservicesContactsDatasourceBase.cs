@@ -155,7 +155,7 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
             // the loop fetches again. InitializeFolder must be called first, or _contacts is null.
             while (_contacts.Count < Portion && !_finishedDownloading)
             {
-                //Recommended patter for ItemView.PageSize is up to 1000 items
+                //Recommended pattern for ItemView.PageSize is up to 1000 items
                 int FetchItems = Portion < 1000 ? Portion : 1000; 
                 if (_folder.TotalCount < FetchItems)
                 {
